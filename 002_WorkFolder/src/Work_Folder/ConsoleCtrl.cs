@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.Collections;
+using System.Text;
 
 namespace ZCommon
 {
@@ -128,7 +129,7 @@ namespace ZCommon
 			Win32.COORD bufferSize = bufferInfo.dwSize;
 
 			//	if smaller than window width, use width
-			short minWidth = (short)(bufferInfo.srWindow.Right - bufferInfo.srWindow.Left);
+			short minWidth = (short)(bufferInfo.srWindow.Right - bufferInfo.srWindow.Left + 1);
 			bufferSize.X = size>minWidth ? size : minWidth;
 			if (ScreenBufferSize == bufferSize.X)
 				return;
@@ -201,6 +202,21 @@ namespace ZCommon
 
 		private static ContextMenu systemMenu;
 		private static Size fontSize;
+		//	the console's font size, cached till a system menu command may change it
+		private static Size FontSize
+		{
+			get
+			{
+				if (fontSize.IsEmpty)
+				{
+					Win32.CONSOLE_FONT_INFO fontInfo;
+					Win32.GetCurrentConsoleFont(Win32.GetStdHandle(Win32.STD_OUTPUT_HANDLE), false, out fontInfo);
+					fontSize = new Size(fontInfo.dwFontSize.X, fontInfo.dwFontSize.Y);
+				}
+				return fontSize;
+			}
+		}
+
 		//	returns a ' klon ' of the console's system menu
 		public static ContextMenu SystemMenu
 		{
@@ -217,6 +233,23 @@ namespace ZCommon
 					}
 					return systemMenu;
 				}
+			}
+		}
+
+		//	clones the native menu hMenu into menu, sending the commands of its items to the console
+		private static void BuildMenu(IntPtr hMenu, Menu menu)
+		{
+			StringBuilder text = new StringBuilder(256);
+			int count = Win32.GetMenuItemCount(hMenu);
+			for (int i = 0; i < count; i++)
+			{
+				IntPtr hSubMenu = Win32.GetSubMenu(hMenu, i);
+				if (Win32.GetMenuString(hMenu, i, text, text.Capacity, Win32.MF_BYPOSITION) == 0)
+					menu.MenuItems.Add("-");
+				else if (hSubMenu != IntPtr.Zero)
+					BuildMenu(hSubMenu, menu.MenuItems.Add(text.ToString()));
+				else
+					menu.MenuItems.Add(new TagMenuItem(text.ToString(), Win32.GetMenuItemID(hMenu, i), new EventHandler(SystemMenuItem_OnClick)));
 			}
 		}
 
@@ -324,6 +357,17 @@ namespace ZCommon
 			consoleProcess = System.Diagnostics.Process.GetProcessById(processInfo.dwProcessId);
 			consoleProcess.EnableRaisingEvents = true;
 			consoleProcess.Exited += new EventHandler(consoleProcess_OnExited);
+		}
+
+		//	ends the command shell and closes the system console opened by OpenConsole
+		public static void CloseConsole()
+		{
+			if (consoleProcess == null)
+				return;
+			if (!consoleProcess.HasExited)
+				consoleProcess.Kill();
+			consoleProcess = null;
+			Win32.FreeConsole();
 		}
 
 		private static ConsoleCtrl consoleOwner;
@@ -484,7 +528,7 @@ namespace ZCommon
 		// Called when your window's procedure receives messages.
 		protected override void WndProc(ref Message m)
 		{
-			if (m.Msg == 0x02)
+			if (m.Msg == 0x02 && !Disposing)
 				Dispose(true);
 
 			base.WndProc (ref m);
@@ -536,6 +580,14 @@ namespace ZCommon
 			GC.KeepAlive(this);
 			this.hookDelegate = new WINEVENTPROC(WinEventProc);
 			hook = SetWinEventHook(EVENT_SYSTEM_FOREGROUND, EVENT_SYSTEM_FOREGROUND, IntPtr.Zero, hookDelegate, 0, 0, 0u);
+		}
+
+		//	removes the hook that HookMe set
+		public void UnhookMe()
+		{
+			if (hook != IntPtr.Zero)
+				UnhookWinEvent(hook);
+			hook = IntPtr.Zero;
 		}
 
 
@@ -598,5 +650,11 @@ namespace ZCommon
 		private event EventHandler ConsoleLostFocusEvent;
 		public event EventHandler ConsoleGotFocus { add { ConsoleGotFocusEvent += value; } remove { ConsoleGotFocusEvent -= value; } }
 		private event EventHandler ConsoleGotFocusEvent;
+	} // class
+
+	//	a MenuItem tagged with the system command it sends
+	internal class TagMenuItem : MenuItem
+	{
+		public TagMenuItem(string text, int tag, EventHandler onClick) : base(text, onClick) { Tag = tag; }
 	} // class
 } // namespace

@@ -1,0 +1,29 @@
+using System;
+using System.Windows.Forms;
+using ZCommon;
+
+//	hosts a ConsoleCtrl in a form and types each command-line argument into its console as a command
+namespace Example
+{
+	static class Program
+	{
+		[STAThread]
+		static void Main(string[] args)
+		{
+			Form form = new Form();
+			form.Text = "ConsoleCtrl";
+			ConsoleCtrl console = new ConsoleCtrl();
+			console.Dock = DockStyle.Fill;
+			form.Controls.Add(console);
+			console.MainWindowHandle = form.Handle;
+			console.ContextMenu = ConsoleCtrl.SystemMenu;
+			ConsoleCtrl.ConsoleExited += delegate { form.BeginInvoke(new MethodInvoker(form.Close)); };
+			form.Shown += delegate
+			{
+				foreach (string command in args)
+					ConsoleCtrl.Output(command, true, true);
+			};
+			Application.Run(form);
+		}
+	}
+}
