@@ -17,7 +17,12 @@ namespace Example
 			form.Controls.Add(console);
 			console.MainWindowHandle = form.Handle;
 			console.ContextMenu = ConsoleCtrl.SystemMenu;
-			ConsoleCtrl.ConsoleExited += delegate { form.BeginInvoke(new MethodInvoker(form.Close)); };
+			//	the console's exit closes the form, unless closing the form ended it
+			ConsoleCtrl.ConsoleExited += delegate
+			{
+				if (form.IsHandleCreated)
+					form.BeginInvoke(new MethodInvoker(form.Close));
+			};
 			form.Shown += delegate
 			{
 				foreach (string command in args)

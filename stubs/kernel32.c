@@ -221,7 +221,9 @@ BOOL SetConsoleCursorPosition(HANDLE hConsoleOutput, COORD dwCursorPosition)
 		errno = ERROR_INVALID_PARAMETER;
 		return FALSE;
 	}
+	pthread_mutex_lock(&lock);
 	cursor = dwCursorPosition;
+	pthread_mutex_unlock(&lock);
 	return TRUE;
 }
 

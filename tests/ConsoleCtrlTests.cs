@@ -36,6 +36,7 @@ namespace Tests
 		{
 			form.Dispose();
 			Assert.True(Until(() => !ConsoleCtrl.ConsoleRunning));
+			Directory.Delete(Directory.GetCurrentDirectory(), true);
 		}
 
 		//	pumps messages until done holds, for five seconds at most
