@@ -226,6 +226,9 @@ namespace Tests
 				Assert.Same(second, ConsoleCtrl.ConsoleOwner);
 				ConsoleCtrl.Output("echo $shared > shared", true, true);
 				Assert.Equal("yes", Written("shared"));
+				new ConsoleCtrl().Dispose();
+				Assert.Same(second, ConsoleCtrl.ConsoleOwner);
+				Assert.True(second.Visible);
 
 				ConsoleCtrl.ConsoleOwner = ctrl;
 				Assert.False(second.Visible);

@@ -68,7 +68,7 @@ namespace ZCommon
 					ConsoleOwner = null;
 					CloseConsole();
 				}
-				else
+				else if (ConsoleOwner == this)
 				{
 					//	set first control as console owner
 					ConsoleOwner = (ConsoleCtrl)consoleControls[0];
