@@ -8,7 +8,7 @@ using System.Text;
 
 namespace ZCommon
 {
-	//	A System.Window.Forms.UserControl containing an console above a control panel.
+	//	A System.Windows.Forms.UserControl containing an console above a control panel.
 	public partial class ConsoleCtrl : UserControl
 	{
 		private Panel clippingPanel;
@@ -106,7 +106,7 @@ namespace ZCommon
 		private void ConsoleFocused_Changed(object sender, EventArgs ea)
 		{
 			if (ConsoleOwner == this)
-				//	repaing for focus change
+				//	repaint for focus change
 				this.Invalidate();
 
 			if (ConsoleFocused && ConsoleGotFocusEvent != null)
@@ -168,7 +168,7 @@ namespace ZCommon
 			set { screenBufferAutoGrow = value; OnSizeChanged(EventArgs.Empty); }
 		}
 
-		private static Size ConosleVisibleNonClientSize
+		private static Size ConsoleVisibleNonClientSize
 		{
 			//	the size of the visible piece of console window's non client area
 			get 
@@ -191,7 +191,7 @@ namespace ZCommon
 		public short FittingScreenBufferSize
 		{
 			//	the screen buffer size that's needed to fit console's actual width
-			get { return (short)((ConsoleAreaSize.Width - ConosleVisibleNonClientSize.Width) / FontSize.Width - 1); }
+			get { return (short)((ConsoleAreaSize.Width - ConsoleVisibleNonClientSize.Width) / FontSize.Width - 1); }
 		}
 
 		//	the event handler for the Exited event
@@ -228,8 +228,8 @@ namespace ZCommon
 					{
 						systemMenu = new ContextMenu();
 
-						IntPtr hsSysMenu = Win32.GetSystemMenu(ConsoleWindowHandle, false);
-						BuildMenu(hsSysMenu, systemMenu);
+						IntPtr hSysMenu = Win32.GetSystemMenu(ConsoleWindowHandle, false);
+						BuildMenu(hSysMenu, systemMenu);
 					}
 					return systemMenu;
 				}
@@ -341,14 +341,14 @@ namespace ZCommon
 			Win32.SetConsoleCtrlHandler(MyHandlerRoutineDelegate, true);
 
 			//	remove system menu items
-			IntPtr hsSysMenu = Win32.GetSystemMenu(ConsoleWindowHandle, false);
-			Win32.RemoveMenu(hsSysMenu, 0, Win32.MF_BYPOSITION);
-			Win32.RemoveMenu(hsSysMenu, 0, Win32.MF_BYPOSITION);
-			Win32.RemoveMenu(hsSysMenu, 0, Win32.MF_BYPOSITION);
-			Win32.RemoveMenu(hsSysMenu, 0, Win32.MF_BYPOSITION);
-			Win32.RemoveMenu(hsSysMenu, 0, Win32.MF_BYPOSITION);
-			Win32.RemoveMenu(hsSysMenu, 0, Win32.MF_BYPOSITION);
-			Win32.RemoveMenu(hsSysMenu, 0, Win32.MF_BYPOSITION);
+			IntPtr hSysMenu = Win32.GetSystemMenu(ConsoleWindowHandle, false);
+			Win32.RemoveMenu(hSysMenu, 0, Win32.MF_BYPOSITION);
+			Win32.RemoveMenu(hSysMenu, 0, Win32.MF_BYPOSITION);
+			Win32.RemoveMenu(hSysMenu, 0, Win32.MF_BYPOSITION);
+			Win32.RemoveMenu(hSysMenu, 0, Win32.MF_BYPOSITION);
+			Win32.RemoveMenu(hSysMenu, 0, Win32.MF_BYPOSITION);
+			Win32.RemoveMenu(hSysMenu, 0, Win32.MF_BYPOSITION);
+			Win32.RemoveMenu(hSysMenu, 0, Win32.MF_BYPOSITION);
 
 			//	launch cmd.exe
 			Win32.STARTUPINFO startupInfo = new Win32.STARTUPINFO();
@@ -425,14 +425,14 @@ namespace ZCommon
 			Size diff = new Size(windowInfo.rcClient.left-windowInfo.rcWindow.left, windowInfo.rcClient.top-windowInfo.rcWindow.top);
 
 			//	floor measures to own font's width/height
-			Size delta = ConsoleAreaSize - ConosleVisibleNonClientSize;
+			Size delta = ConsoleAreaSize - ConsoleVisibleNonClientSize;
 			if (fontSize.Width != 0)
 				delta.Width -= delta.Width%fontSize.Width;
 			if (fontSize.Height != 0)
 				delta.Height -= delta.Height%fontSize.Height;
 
 			//	calculate console's new size
-			Size consoleSize = delta + ConosleVisibleNonClientSize + diff;
+			Size consoleSize = delta + ConsoleVisibleNonClientSize + diff;
 
 			//	resize window
 			Win32.MoveWindow(ConsoleWindowHandle, -diff.Width, -diff.Height, consoleSize.Width, consoleSize.Height, true);
@@ -610,7 +610,7 @@ namespace ZCommon
 		//	our winevent handler
 		private delegate void WINEVENTPROC(IntPtr winEventHook, int eventId, IntPtr hwnd, int objectId, int childId, int eventThread, int eventTime);
 		//	our winevent handler
-		private void WinEventProc(IntPtr winEventHook, int eventId, IntPtr hwnd, int bjectId, int childId, int eventThread, int eventTime)
+		private void WinEventProc(IntPtr winEventHook, int eventId, IntPtr hwnd, int objectId, int childId, int eventThread, int eventTime)
 		{	
 			//	determine console focus
 			if (ConsoleCtrl.ConsoleOwner != null && ConsoleCtrl.ConsoleOwner.MainWindowHandle == this.Handle)
@@ -618,7 +618,7 @@ namespace ZCommon
 				bool wasFocused = consoleFocused;
 				consoleFocused = hwnd==ConsoleCtrl.ConsoleWindowHandle && Win32.GetFocus() == IntPtr.Zero;
 				isForeground = ConsoleFocused ? true : hwnd==this.Handle;
-				//	after console detachment, ws_maximize'd windows are not drawn correctly, if focus changes from/to non client application. thus we repaint NC area splitlly on focus event
+				//	after console detachment, ws_maximize'd windows are not drawn correctly, if focus changes from/to non client application. thus we repaint NC area explicitly on focus event
 				Win32.SendMessage(this.Handle, WM_NCACTIVATE, 0, 0);
 
 				//	raise ConsoleLostFocus's counterpart
