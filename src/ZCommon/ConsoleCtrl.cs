@@ -293,12 +293,10 @@ namespace ZCommon
 			//	as this is no final resize operation, we don't mind the failing of it
 			if (!Win32.SetConsoleScreenBufferSize(hConsoleOutput, bufferSize) && delta<0)
 			{
-				int a = Marshal.GetLastWin32Error();
-
 				//	shrink operations fail if console size exceeds screen buffer size.
 				//	in that case we retry it with slightly smaller delta
 				bufferSize.X += (short)(-delta-1);
-				bool ok = Win32.SetConsoleScreenBufferSize(hConsoleOutput, bufferSize);
+				Win32.SetConsoleScreenBufferSize(hConsoleOutput, bufferSize);
 			}
 
 			if (ConsoleOwner != null)
@@ -353,7 +351,7 @@ namespace ZCommon
 			//	launch cmd.exe
 			Win32.STARTUPINFO startupInfo = new Win32.STARTUPINFO();
 			Win32.PROCESS_INFORMATION processInfo = new Win32.PROCESS_INFORMATION();
-			bool ok = Win32.CreateProcessW(null, "cmd.exe", IntPtr.Zero, IntPtr.Zero, false, 0x00400400, IntPtr.Zero, null, startupInfo, processInfo);
+			Win32.CreateProcessW(null, "cmd.exe", IntPtr.Zero, IntPtr.Zero, false, 0x00400400, IntPtr.Zero, null, startupInfo, processInfo);
 			consoleProcess = System.Diagnostics.Process.GetProcessById(processInfo.dwProcessId);
 			consoleProcess.EnableRaisingEvents = true;
 			consoleProcess.Exited += new EventHandler(consoleProcess_OnExited);
@@ -498,7 +496,7 @@ namespace ZCommon
 		{
 			IntPtr hndConsoleOutput = Win32.GetStdHandle(Win32.STD_OUTPUT_HANDLE);
 			Win32.CONSOLE_SCREEN_BUFFER_INFO	consoleBufferInfo;
-			bool ok = Win32.GetConsoleScreenBufferInfo(hndConsoleOutput, out consoleBufferInfo);
+			Win32.GetConsoleScreenBufferInfo(hndConsoleOutput, out consoleBufferInfo);
 			return consoleBufferInfo.dwCursorPosition;
 		}
 
@@ -506,15 +504,15 @@ namespace ZCommon
 		{
 			IntPtr hndConsoleOutput = Win32.GetStdHandle(Win32.STD_OUTPUT_HANDLE);
 			Win32.CONSOLE_SCREEN_BUFFER_INFO	consoleBufferInfo;
-			bool ok = Win32.GetConsoleScreenBufferInfo(hndConsoleOutput, out consoleBufferInfo);
-			ok = Win32.SetConsoleCursorPosition(hndConsoleOutput, pos);
+			Win32.GetConsoleScreenBufferInfo(hndConsoleOutput, out consoleBufferInfo);
+			Win32.SetConsoleCursorPosition(hndConsoleOutput, pos);
 			if (erase)
 			{
 				//	erase informational output
 				int written;
 				int numCharsToFill = consoleBufferInfo.dwSize.X*(consoleBufferInfo.dwCursorPosition.Y-pos.Y)+consoleBufferInfo.dwCursorPosition.X-pos.X;
-				ok = Win32.WriteConsole(hndConsoleOutput, new string(' ', numCharsToFill), numCharsToFill, out written, IntPtr.Zero);
-				ok = Win32.SetConsoleCursorPosition(hndConsoleOutput, pos);
+				Win32.WriteConsole(hndConsoleOutput, new string(' ', numCharsToFill), numCharsToFill, out written, IntPtr.Zero);
+				Win32.SetConsoleCursorPosition(hndConsoleOutput, pos);
 			}
 		}
 
@@ -627,9 +625,8 @@ namespace ZCommon
 					if (consoleFocused)
 					{
 						//	ugly: if focus is returned to main window, windows places the main window above the taskbar
-						IntPtr mainhWnd = this.Handle;
-						Win32.SetWindowPos(mainhWnd, Win32.HWND_TOPMOST, 0, 0, 0, 0, Win32.SWP_NOSIZE|Win32.SWP_NOMOVE|Win32.SWP_NOACTIVATE);
-						Win32.SetWindowPos(mainhWnd, Win32.HWND_NOTOPMOST, 0, 0, 0, 0, Win32.SWP_NOSIZE|Win32.SWP_NOMOVE|Win32.SWP_NOACTIVATE);
+						Win32.SetWindowPos(this.Handle, Win32.HWND_TOPMOST, 0, 0, 0, 0, Win32.SWP_NOSIZE|Win32.SWP_NOMOVE|Win32.SWP_NOACTIVATE);
+						Win32.SetWindowPos(this.Handle, Win32.HWND_NOTOPMOST, 0, 0, 0, 0, Win32.SWP_NOSIZE|Win32.SWP_NOMOVE|Win32.SWP_NOACTIVATE);
 
 						//	raise ConsoleGotFocus event for program
 						if (ConsoleGotFocusEvent != null)

@@ -108,7 +108,7 @@ namespace ZCommon
 		public static extern IntPtr GetStdHandle(int nStdHandle);
 		[DllImport("kernel32.dll")]
 		public static extern bool GetConsoleScreenBufferInfo(IntPtr hConsoleOutput, out CONSOLE_SCREEN_BUFFER_INFO lpConsoleScreenBufferInfo);
-		[DllImport("kernel32.dll", SetLastError=true)]
+		[DllImport("kernel32.dll")]
 		public static extern bool SetConsoleScreenBufferSize(IntPtr hConsoleOutput, COORD dwSize);
 		[DllImport("kernel32.dll")]
 		public static extern bool GetCurrentConsoleFont(IntPtr hConsoleOutput, bool bMaximumWindow, out CONSOLE_FONT_INFO lpConsoleCurrentFont);
