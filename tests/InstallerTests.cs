@@ -13,7 +13,7 @@ namespace Tests
 		const string Categories = @"Software\Microsoft\Windows\CurrentVersion\Explorer\Discardable\PostSetup\Component Categories";
 		static readonly string[] Bars = { @"\{00021493-0000-0000-C000-000000000046}", @"\{00021494-0000-0000-C000-000000000046}" };
 
-		//	jobs 10 and 11 end in this: Explorer rebuilds both bar lists, and a missing list is no error
+		//	installing and uninstalling end in this: Explorer rebuilds both bar lists, and a missing list is no error
 		[Fact]
 		public void InvalidatingDeletesTheEnumKeyOfBothBarCategories()
 		{
